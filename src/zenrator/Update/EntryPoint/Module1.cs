@@ -6,6 +6,7 @@ using System.Xml;
 using System.Text;
 using CCServerProxies;
 using CCServerProxies.Content;
+using std;
 using Connectivity.Library.Common.ContentCenter.Objects;
 
 unsafe internal partial class Module1
@@ -100,13 +101,13 @@ unsafe internal partial class Module1
 		if (null == doc)
 			return false;
 
-		string guidKey = new string(aav);
+		string guidKey = new string(NameColumnId);
 		string scdStatement = string.Format("Family/FamilyTable/Columns/Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", guidKey);
 		XmlElement columnElem = (XmlElement)doc.SelectSingleNode(scdStatement);
 		if (null == columnElem)
 			return false;
 
-		string sMRFieldKey = new string(aav);
+		string sMRFieldKey = new string(NameColumnId);
 		scdStatement = string.Format("Family/FamilyTable/Rows/Row/Cell[@ColumnId=\"{0}\"]", sMRFieldKey);
 		XmlNodeList nodelis = doc.SelectNodes(scdStatement);
 		if (null != nodelis)
@@ -286,7 +287,7 @@ unsafe internal partial class Module1
 			if (null == doc)
 				return false;
 
-			string guidKey = new string(aav);
+			string guidKey = new string(NameColumnId);
 			string scdStatement = string.Format("Family/FamilyTable/Columns/Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", guidKey);
 			XmlElement columnElem = (XmlElement)doc.SelectSingleNode(scdStatement);
 			if (null == columnElem)
@@ -304,7 +305,7 @@ unsafe internal partial class Module1
 			if (null == rowNodelis)
 				return false;
 			
-			string sMRFieldKey = new string(aav);
+			string sMRFieldKey = new string(NameColumnId);
 			string mrFieldKey = string.Format("Cell[@ColumnId=\"{0}\"]", sMRFieldKey);
 
 			// Iterate through the rows of the payload.
@@ -343,7 +344,7 @@ unsafe internal partial class Module1
 						if (null == newElem)
 							return false;
 						const string namAttribute = "ColumnId";
-						string valAttribute = new string(aav);
+						string valAttribute = new string(NameColumnId);
 						newElem.SetAttribute(namAttribute, valAttribute);
 						Guid guid = Guid.NewGuid();
 						newElem.InnerText = guid.ToString();
@@ -371,7 +372,7 @@ unsafe internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool SetRowCellValue(C4UpdateTool* p, XmlNode row, string sourceMr )
 	{
-		string valRId = new string(wn);
+		string valRId = new string(RevisionColumnId);
 		string cellKey = string.Format("Cell[@ColumnId=\"{0}\"]", valRId);
 		XmlNode cellNode = row.SelectSingleNode(cellKey);
 		if (null == cellNode)
@@ -381,7 +382,7 @@ unsafe internal partial class Module1
 				return false;
 
 			const string namAttribute = "ColumnId";
-			string valAttribute = new string(wn);
+			string valAttribute = new string(RevisionColumnId);
 			newElem.SetAttribute(namAttribute, valAttribute);
 			newElem.InnerText = sourceMr;
 			if (null == row.AppendChild(newElem))
@@ -602,22 +603,22 @@ unsafe internal partial class Module1
 
 	internal static void DestroyGyStorage(NativeBlock24Slot04* p)
 	{
-		bld(p);
+		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
 	internal static void DestroyHeStorage(NativeBlock24Slot06* p)
 	{
-		ble(p);
+		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
 	internal static void DestroyGoStorage(NativeBlock24Slot02* p)
 	{
-		blg(p);
+		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
 	internal static void DestroyHkStorage(std.ContainerMap* p)
 	{
-		bnk((NativeSlot095*)p, (std.ContainerMapList*)p);
+		DestroyMapContainer((NativeSlot095*)p, (std.NativeMapBase*)p);
 	}
 
 	[System.Security.SecuritySafeCritical]
@@ -740,7 +741,7 @@ unsafe internal partial class Module1
 
 	internal static void DestroyHyStorage(NativeSlot002* p)
 	{
-		bny((NativeSlot085*)p, (std.InnerStorage*)p);
+		DestroySetContainer((NativeSlot085*)p, (std.NativeSetBase*)p);
 	}
 
 	internal static unsafe int QueryInterfaceDispatch(void* pv, _GUID* riid, void** ppv)
@@ -929,31 +930,31 @@ unsafe internal partial class Module1
 
 	internal static unsafe void DestroyKgStorage(NativeBlock24Slot07* p)
 	{
-		bpx(p);
+		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
 	internal static unsafe void DestroyKlStorage(NativeSlot072* p)
 	{
-		bpt((std.VectorStorageA*)p);
+		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
 	internal static unsafe void DestroyKmStorage(NativeSlot074* p)
 	{
-		bpu((std.VectorStorageB*)p);
+		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
 	internal static unsafe void DestroyKnStorage(NativeSlot073* p)
 	{
-		bpv((std.VectorStorageC*)p);
+		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
 	internal static unsafe void DestroyKoStorage(NativeSlot075* p)
 	{
-		bpw((std.VectorStorageD*)p);
+		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
 	internal static unsafe void DestroyKpStorage(NativeSlot071* p)
 	{
-		bpz((std.VectorStorageE*)p);
+		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 }
