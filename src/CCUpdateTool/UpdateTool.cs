@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
 using System.Runtime.InteropServices;
 using Connectivity.Library.Common.ContentCenter.Objects;
 
@@ -36,6 +38,71 @@ internal partial class Module1
     if (packet == null)
       return false;
     *(long*) node = (long) (IntPtr) GCHandle.Alloc(packet.Data.GetDataXML().DocumentElement);
+    return true;
+  }
+
+  internal static unsafe int Main(string[] args)
+  {
+    Module1._AfxInitManaged();
+    Module1.RegisterExitHandler();
+    if (args.Length == 1 && (args[0] == "/RegServer" || args[0] == "/UnregServer"))
+      return Module1.RegisterLibraryObject(args[0] == "/RegServer" ? 1 : 0) == 0 ? 0 : 1;
+    if (args.Length != 2)
+    {
+      Console.Error.WriteLine("usage: CCUpdateTool <user package file> <source package file>");
+      return 1;
+    }
+    try
+    {
+      ContentPackage.Package user = ContentPackage.Package.Load(args[0]);
+      ContentPackage.Package source = ContentPackage.Package.Load(args[1]);
+      C4UpdateTool tool;
+      fixed (char* familyName = Path.GetFileNameWithoutExtension(args[0]))
+      {
+        ATL.ComString name;
+        *(long*) &name = (long) familyName;
+        if (!Module1.UpdateFamily(&tool, user, source, &name))
+          return 1;
+      }
+      user.Save(args[0]);
+      return 0;
+    }
+    catch (Exception ex)
+    {
+      Console.Error.WriteLine(ex.Message);
+      return 1;
+    }
+  }
+
+  [return: MarshalAs(UnmanagedType.U1)]
+  internal static unsafe bool UpdateFamily(C4UpdateTool* p, ContentPackage.Package user, ContentPackage.Package source, ATL.ComString* name)
+  {
+    if (!Module1.HasClientRevision(p, user))
+    {
+      Module1.ReportError(p, 13050U, name);
+      return false;
+    }
+    if (!Module1.HasClientRevision(p, source))
+      Module1.SetClientRevision(p, source, Module1.GetEffectiveRevision(p, source), null);
+    if (!Module1.IsFamilyRevisionChanged(p, user, source))
+    {
+      Module1.ReportStatus(p, 13051U, name);
+      return true;
+    }
+    StringDictionary userSMRBackup = new StringDictionary();
+    StringDictionary srcMRBackup = new StringDictionary();
+    Module1.BackupColumnValues(p, user, userSMRBackup, new string(Module1.RevisionColumnId));
+    Module1.BackupColumnValues(p, source, srcMRBackup, new string(Module1.NameColumnId));
+    if (Module1.HasFamilyDeltas(user))
+      Module1.RegenerateFamilyDeltas(p, source, user);
+    Module1.MarkHiddenColumnDeltas(p, user, source);
+    Module1.PublishNodeUpdate(p, user, "NewFamilyXML", null, Module1.GetFamilyXml(p, source).DocumentElement);
+    Module1.ApplyFamilyDeltas(p, user);
+    Module1.RemoveEmptyFamilyStrings(p, user);
+    Module1.ApplyMrBackupChanges(p, user, userSMRBackup, srcMRBackup);
+    Module1.SetSourceFamilyRevision(p, user, Module1.GetClientFamilyRevision(p, source));
+    Module1.ReportStatus(p, 13052U, name);
+    Module1.UpdateHealthStatus(p, user, name, 0, source);
     return true;
   }
 }
