@@ -1,5 +1,6 @@
 // Stand-in for the Content Center library's delta services (DeltaPublisher, DeltaUtils) and its sign-in
 // service (SignInUtil): family table deltas are generated from and applied to the packets of the package.
+using System.Collections;
 using System.Linq;
 using System.Xml;
 using static Connectivity.Library.Common.ContentCenter.Objects.ContentPackage;
@@ -29,8 +30,11 @@ namespace Connectivity.Library.Common.ContentCenter.Objects
     public static void ClearDeltas(Package package, string[] aspects)
     {
       foreach (string aspect in aspects)
-        foreach (PackagePacket packet in package.Objects[0].ObjectTypes[0].PacketsRef.Cast<PackagePacket>().Where(p => p.PacketAspect == aspect).ToArray())
+      {
+        package.Objects[0].ObjectTypes[0].GetPackets(aspect, LibraryNamespace, out ArrayList packets);
+        foreach (PackagePacket packet in packets)
           package.Objects[0].ObjectTypes[0].PacketsRef.Remove(packet);
+      }
     }
 
     private static XmlDocument FamilyOf(Package package) => package.Objects[0].ObjectTypes[0].GetPacket("NewFamilyXML", LibraryNamespace)?.Data.GetDataXML();
@@ -89,7 +93,8 @@ namespace Connectivity.Library.Common.ContentCenter.Objects
       if (aspect != "NewFamilyXML" || family?.DocumentElement == null)
         return;
       XmlNode columns = family.SelectSingleNode("Family/FamilyTable/Columns"), rows = family.SelectSingleNode("Family/FamilyTable/Rows");
-      foreach (PackagePacket packet in package.Objects[0].ObjectTypes[0].PacketsRef.Cast<PackagePacket>().Where(p => p.PacketAspect == "NewFamilyTableDelta").ToArray())
+      package.Objects[0].ObjectTypes[0].GetPackets("NewFamilyTableDelta", LibraryNamespace, out ArrayList deltas);
+      foreach (PackagePacket packet in deltas)
       {
         XmlDocument delta = packet.Data.GetDataXML();
         foreach (XmlElement column in delta.SelectNodes("*/CCDelta/Columns/Column[not(@CCDeltaStatus=0)]"))
