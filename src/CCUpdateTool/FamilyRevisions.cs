@@ -598,25 +598,25 @@ unsafe internal partial class Module1
 	{
 		ContentPackage.PackageObjectType objType = package.Objects[0].ObjectTypes[0];
 
-		return bhw(objType, aspectName, outNode);
+		return GetPacketNode(objType, aspectName, outNode);
 	}
 
-	internal static void DestroyGyStorage(NativeBlock24Slot04* p)
+	internal static void DestroyVectorStorage(NativeBlock24Slot04* p)
 	{
 		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
-	internal static void DestroyHeStorage(NativeBlock24Slot06* p)
+	internal static void DestroyVectorStorage(NativeBlock24Slot06* p)
 	{
 		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
-	internal static void DestroyGoStorage(NativeBlock24Slot02* p)
+	internal static void DestroyVectorStorage(NativeBlock24Slot02* p)
 	{
 		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
-	internal static void DestroyHkStorage(std.ContainerMap* p)
+	internal static void DestroyMapStorage(std.ContainerMap* p)
 	{
 		DestroyMapContainer((NativeSlot095*)p, (std.NativeMapBase*)p);
 	}
@@ -739,7 +739,7 @@ unsafe internal partial class Module1
 		return pObject;
 	}
 
-	internal static void DestroyHyStorage(NativeSlot002* p)
+	internal static void DestroySetStorage(NativeSlot002* p)
 	{
 		DestroySetContainer((NativeSlot085*)p, (std.NativeSetBase*)p);
 	}
@@ -749,11 +749,11 @@ unsafe internal partial class Module1
 		int result;
 		if (pv == null)
 		{
-			result = blc(null, riid, ppv);
+			result = NoInterface(null, riid, ppv);
 		}
 		else
 		{
-			result = blb(pv, riid, ppv);
+			result = InternalQueryInterface(pv, riid, ppv);
 		}
 		return result;
 	}
@@ -784,78 +784,78 @@ unsafe internal partial class Module1
 		return null;
 	}
 
-	internal static unsafe void ReleaseBvResource(ATL.WindowHandle* pObject)
+	internal static unsafe void ReleaseWindowHandle(ATL.WindowHandle* pObject)
 	{
 		ReleaseHandle((void*)*(long*)pObject);
 		*(long*)pObject = 0L;
 	}
 
-	internal static unsafe void ReleaseBwStorage(ATL.ModuleStorage* p)
+	internal static unsafe void ReleaseModuleStorage(ATL.ModuleStorage* p)
 	{
-		bkn(p);
+		DestroyModuleStorage(p);
 	}
 
-	internal static unsafe void FreeBsBuffer(ATL.ByteBuffer* pObject)
+	internal static unsafe void FreeByteBuffer(ATL.ByteBuffer* pObject)
 	{
 		free((void*)*(long*)pObject);
 	}
 
-	internal static unsafe void FreeBtBuffer(ATL.CharBuffer* pObject)
+	internal static unsafe void FreeCharBuffer(ATL.CharBuffer* pObject)
 	{
 		free((void*)*(long*)pObject);
 	}
 
-	internal static unsafe void FreeBuBuffer(ATL.TextBuffer* pObject)
+	internal static unsafe void FreeTextBuffer(ATL.TextBuffer* pObject)
 	{
 		free((void*)*(long*)pObject);
 	}
 
-	internal static unsafe void ReleaseJfStorage(ATL.ComModule* p)
+	internal static unsafe void ReleaseComModule(ATL.ComModule* p)
 	{
-		bnz((ATL.ComModuleBase*)p);
+		DestroyComModuleBase((ATL.ComModuleBase*)p);
 	}
 
-	internal static unsafe void InitializeGwStorage(std.ExceptionStorage* p)
+	internal static unsafe void InitExceptionStorage(std.ExceptionStorage* p)
 	{
-		*(long*)p = bol((std.ExceptionBase*)p);
+		*(long*)p = ConstructException((std.ExceptionBase*)p);
 	}
 
 	internal static unsafe void DeallocCTocCategoryBuffer(std.CTocCategoryAllocator* p, CTocCategory* _Ptr, ulong _Count)
 	{
-		azw((void*)_Ptr, _Count * 16uL);
+		DeallocateBytes((void*)_Ptr, _Count * 16uL);
 	}
 
 	internal static unsafe void DeallocIntBuffer(std.IntAllocator* p, int* _Ptr, ulong _Count)
 	{
-		azw((void*)_Ptr, _Count * 4uL);
+		DeallocateBytes((void*)_Ptr, _Count * 4uL);
 	}
 
 	internal static unsafe void DeallocFamilyPropertiesBuffer(std.FamilyPropertiesAllocator* p, CFamilyProperties** _Ptr, ulong _Count)
 	{
-		azw((void*)_Ptr, _Count * 8uL);
+		DeallocateBytes((void*)_Ptr, _Count * 8uL);
 	}
 
-	internal static unsafe void InitHtStorage(std.StringBufStorage* p)
+	internal static unsafe void InitStringBufStorage(std.StringBufStorage* p)
 	{
-		*(long*)p = boo((std.StreamBufBase*)p);
+		*(long*)p = ConstructStreamBuf((std.StreamBufBase*)p);
 	}
 
-	internal static unsafe void InitHuStorage(std.StringStreamStorage* p)
+	internal static unsafe void InitStringStreamStorage(std.StringStreamStorage* p)
 	{
-		*(long*)p = bop((std.IoStreamBase*)p);
+		*(long*)p = ConstructIoStream((std.IoStreamBase*)p);
 	}
 
-	internal static unsafe void InitHwStorage(std.OStringStreamStorage* p)
+	internal static unsafe void InitOStringStreamStorage(std.OStringStreamStorage* p)
 	{
-		*(long*)p = boq((std.OStreamBase*)p);
+		*(long*)p = ConstructOStream((std.OStreamBase*)p);
 	}
 
-	internal static unsafe void InitHyStorage(NativeSlot002* p)
+	internal static unsafe void InitSetStorage(NativeSlot002* p)
 	{
-		*(long*)p = bos((std.InnerStorage*)p);
+		*(long*)p = AllocateTreeHead((std.InnerStorage*)p);
 	}
 
-	internal static unsafe void AllocBsBuffer(ATL.ByteBuffer* pObject, ulong nBytes)
+	internal static unsafe void AllocByteBuffer(ATL.ByteBuffer* pObject, ulong nBytes)
 	{
 		byte* buffer = (byte*)malloc(nBytes);
 		if (buffer == null)
@@ -865,7 +865,7 @@ unsafe internal partial class Module1
 		*(long*)pObject = (long)buffer;
 	}
 
-	internal static unsafe void AllocBtBuffer(ATL.CharBuffer* pObject, ulong nBytes)
+	internal static unsafe void AllocCharBuffer(ATL.CharBuffer* pObject, ulong nBytes)
 	{
 		char* buffer = (char*)malloc(nBytes);
 		if (buffer == null)
@@ -875,7 +875,7 @@ unsafe internal partial class Module1
 		*(long*)pObject = (long)buffer;
 	}
 
-	internal static unsafe void AllocBuBuffer(ATL.TextBuffer* pObject, ulong nBytes)
+	internal static unsafe void AllocTextBuffer(ATL.TextBuffer* pObject, ulong nBytes)
 	{
 		char* buffer = (char*)malloc(nBytes);
 		if (buffer == null)
@@ -887,7 +887,7 @@ unsafe internal partial class Module1
 
 	internal static unsafe void ResetCccUpdateTool(ATL.UpdateToolModule* p)
 	{
-		bve((CCCUpdateTool*)p);
+		DestroyUpdateToolModule((CCCUpdateTool*)p);
 	}
 
 	internal static ulong MultiplyUnsignedChecked(ulong uLeft, ulong uRight)
@@ -928,32 +928,32 @@ unsafe internal partial class Module1
 
 	internal static unsafe void NoOpCharPointers(void* target, char** chars) { }
 
-	internal static unsafe void DestroyKgStorage(NativeBlock24Slot07* p)
+	internal static unsafe void DestroyVectorStorage(NativeBlock24Slot07* p)
 	{
 		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
-	internal static unsafe void DestroyKlStorage(NativeSlot072* p)
+	internal static unsafe void DestroyVectorStorage(NativeSlot072* p)
 	{
 		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
-	internal static unsafe void DestroyKmStorage(NativeSlot074* p)
+	internal static unsafe void DestroyVectorStorage(NativeSlot074* p)
 	{
 		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
-	internal static unsafe void DestroyKnStorage(NativeSlot073* p)
+	internal static unsafe void DestroyVectorStorage(NativeSlot073* p)
 	{
 		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
-	internal static unsafe void DestroyKoStorage(NativeSlot075* p)
+	internal static unsafe void DestroyVectorStorage(NativeSlot075* p)
 	{
 		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}
 
-	internal static unsafe void DestroyKpStorage(NativeSlot071* p)
+	internal static unsafe void DestroyVectorStorage(NativeSlot071* p)
 	{
 		DestroyVectorContainer((std.NativeSlot093*)p, (std.NativeVectorBase*)p);
 	}

@@ -49,16 +49,16 @@ internal partial class Module1
 
   internal static unsafe void SanitizeFileName(C4TemplateBackup* p, ATL.ComString* str)
   {
-    Module1.CompareChars(str, '?', '_');
-    Module1.CompareChars(str, '\\', '_');
-    Module1.CompareChars(str, '/', '_');
-    Module1.CompareChars(str, '<', '_');
-    Module1.CompareChars(str, '>', '_');
-    Module1.CompareChars(str, ':', '_');
-    Module1.CompareChars(str, '*', '_');
-    Module1.CompareChars(str, '|', '_');
-    Module1.CompareChars(str, '$', '_');
-    Module1.CreateStringHandle(str);
+    Module1.ReplaceChars(str, '?', '_');
+    Module1.ReplaceChars(str, '\\', '_');
+    Module1.ReplaceChars(str, '/', '_');
+    Module1.ReplaceChars(str, '<', '_');
+    Module1.ReplaceChars(str, '>', '_');
+    Module1.ReplaceChars(str, ':', '_');
+    Module1.ReplaceChars(str, '*', '_');
+    Module1.ReplaceChars(str, '|', '_');
+    Module1.ReplaceChars(str, '$', '_');
+    Module1.ToManagedString(str);
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -80,7 +80,7 @@ internal partial class Module1
 
   internal static unsafe std.ListNodeBase* AsListNode(std.ListContainerHolder* p) => (std.ListNodeBase*) p;
 
-  internal static unsafe void AssignListSentinel(std.ListContainerHolder* p) => *(long*) p = (long) Module1.GetNextListNode((std.ListNodeBase*) p);
+  internal static unsafe void AssignListSentinel(std.ListContainerHolder* p) => *(long*) p = (long) Module1.AllocateListHead((std.ListNodeBase*) p);
 
   internal static unsafe void ReleaseMapNode(std.NativeSlot068* p) => Module1.DestroyMapNode((std.MapNode*) p);
 
@@ -162,7 +162,7 @@ internal partial class Module1
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static unsafe bool ocscpy_s(char* dest, ulong maxSize, char* src)
+  internal static unsafe bool wcscpy_s(char* dest, ulong maxSize, char* src)
   {
     return Module1.CopySafeMemory((void*) dest, maxSize * 2UL, (void*) src, (ulong) (((src == null ? 0 : (int) Module1.wcslen(src)) + 1) * 2)) == 0;
   }

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 internal partial class Module1
 {
-  internal static unsafe std.ListNodeBase* GetNextListNode(std.ListNodeBase* list)
+  internal static unsafe std.ListNodeBase* AllocateListHead(std.ListNodeBase* list)
   {
     long* head = (long*) c.@new(24UL);
     head[0] = (long) head;
@@ -29,7 +29,7 @@ internal partial class Module1
     *((long*) list + 1) = 0L;
   }
 
-  internal static unsafe long bos(std.InnerStorage* tree)
+  internal static unsafe long AllocateTreeHead(std.InnerStorage* tree)
   {
     byte* head = (byte*) c.@new(32UL);
     *(long*) head = *(long*) (head + 8) = *(long*) (head + 16) = (long) head;
@@ -77,7 +77,7 @@ internal partial class Module1
   internal static unsafe void DestroyVectorContainer(std.NativeSlot093* p, std.NativeVectorBase* v)
   {
     long* fields = (long*) v;
-    Module1.azw((void*) fields[0], (ulong) (fields[2] - fields[0]));
+    Module1.DeallocateBytes((void*) fields[0], (ulong) (fields[2] - fields[0]));
     fields[0] = fields[1] = fields[2] = 0L;
   }
 
@@ -87,7 +87,7 @@ internal partial class Module1
     long* map = (long*) fields[1];
     for (long block = 0; map != null && block < fields[2]; ++block)
       c.delete((void*) map[block]);
-    Module1.azw(map, (ulong) fields[2] * 8UL);
+    Module1.DeallocateBytes(map, (ulong) fields[2] * 8UL);
     fields[1] = fields[2] = fields[3] = fields[4] = 0L;
   }
 
@@ -105,7 +105,7 @@ internal partial class Module1
 
   internal static unsafe void* AllocateLargeBytes(ulong _Bytes) => NativeMemory.AlignedAlloc((nuint) _Bytes, 32);
 
-  internal static unsafe void azw(void* p, ulong _Bytes)
+  internal static unsafe void DeallocateBytes(void* p, ulong _Bytes)
   {
     if (_Bytes >= 4096UL)
       NativeMemory.AlignedFree(p);
@@ -113,13 +113,13 @@ internal partial class Module1
       c.delete(p);
   }
 
-  internal static unsafe long bol(std.ExceptionBase* p) => 0L;
+  internal static unsafe long ConstructException(std.ExceptionBase* p) => 0L;
 
-  internal static unsafe long boo(std.StreamBufBase* p) => 0L;
+  internal static unsafe long ConstructStreamBuf(std.StreamBufBase* p) => 0L;
 
-  internal static unsafe long bop(std.IoStreamBase* p) => 0L;
+  internal static unsafe long ConstructIoStream(std.IoStreamBase* p) => 0L;
 
-  internal static unsafe long boq(std.OStreamBase* p) => 0L;
+  internal static unsafe long ConstructOStream(std.OStreamBase* p) => 0L;
 
   internal static unsafe _bstr_t.Data_t* ConstructBstrData(_bstr_t.Data_t* p, char* s) =>
     Module1.InitBstrData(p, s == null ? 0L : (long) Marshal.StringToBSTR(new string(s)));
@@ -156,7 +156,7 @@ internal partial class Module1
 
   internal static void _com_issue_error(int hr) => Module1.AfxThrowOleException(hr);
 
-  internal static unsafe int CompareChars(ATL.ComString* s, char from, char to)
+  internal static unsafe int ReplaceChars(ATL.ComString* s, char from, char to)
   {
     int count = 0;
     for (char* ch = (char*) *(long*) s; ch != null && *ch != '\0'; ++ch)
@@ -170,9 +170,9 @@ internal partial class Module1
     return count;
   }
 
-  internal static unsafe string CreateStringHandle(ATL.ComString* s) => new string((char*) *(long*) s);
+  internal static unsafe string ToManagedString(ATL.ComString* s) => new string((char*) *(long*) s);
 
-  internal static unsafe int blb(void* pv, _GUID* riid, void** ppv)
+  internal static unsafe int InternalQueryInterface(void* pv, _GUID* riid, void** ppv)
   {
     Guid iid = *(Guid*) riid;
     if (iid == new Guid("00000000-0000-0000-C000-000000000046") || iid == new Guid("00020400-0000-0000-C000-000000000046"))
@@ -180,26 +180,26 @@ internal partial class Module1
       *ppv = pv;
       return 0;
     }
-    return Module1.blc(pv, riid, ppv);
+    return Module1.NoInterface(pv, riid, ppv);
   }
 
-  internal static unsafe int blc(void* pv, _GUID* riid, void** ppv)
+  internal static unsafe int NoInterface(void* pv, _GUID* riid, void** ppv)
   {
     *ppv = null;
     return -2147467262;
   }
 
-  internal static unsafe void bkn(ATL.ModuleStorage* p)
+  internal static unsafe void DestroyModuleStorage(ATL.ModuleStorage* p)
   {
     Module1.free((void*) *(long*) p);
     *(long*) p = 0L;
   }
 
-  internal static unsafe void bnz(ATL.ComModuleBase* p) => Module1.bkn((ATL.ModuleStorage*) p);
+  internal static unsafe void DestroyComModuleBase(ATL.ComModuleBase* p) => Module1.DestroyModuleStorage((ATL.ModuleStorage*) p);
 
-  internal static unsafe void bve(CCCUpdateTool* p)
+  internal static unsafe void DestroyUpdateToolModule(CCCUpdateTool* p)
   {
-    Module1.ReleaseJfStorage((ATL.ComModule*) p);
-    Module1.ReleaseBwStorage((ATL.ModuleStorage*) ((byte*) p + 8));
+    Module1.ReleaseComModule((ATL.ComModule*) p);
+    Module1.ReleaseModuleStorage((ATL.ModuleStorage*) ((byte*) p + 8));
   }
 }

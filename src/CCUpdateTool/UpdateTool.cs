@@ -26,13 +26,13 @@ internal partial class Module1
   internal static unsafe void OnModuleExit() => Module1.ResetCccUpdateTool(Module1.AtlModule);
 
   internal static unsafe void ReportStatus(C4UpdateTool* p, uint id, ATL.ComString* name) =>
-    Console.WriteLine(string.Format(Module1.StringTable[id], Module1.CreateStringHandle(name)));
+    Console.WriteLine(string.Format(Module1.StringTable[id], Module1.ToManagedString(name)));
 
   internal static unsafe void ReportError(C4UpdateTool* p, uint id, ATL.ComString* name) =>
-    Console.Error.WriteLine(string.Format(Module1.StringTable[id], Module1.CreateStringHandle(name)));
+    Console.Error.WriteLine(string.Format(Module1.StringTable[id], Module1.ToManagedString(name)));
 
   [return: MarshalAs(UnmanagedType.U1)]
-  internal static unsafe bool bhw(ContentPackage.PackageObjectType t, string aspect, XMLNode* node)
+  internal static unsafe bool GetPacketNode(ContentPackage.PackageObjectType t, string aspect, XMLNode* node)
   {
     ContentPackage.PackagePacket packet = t.GetPacket(aspect, "http://www.autodesk.com/msd/plm/schema/library");
     if (packet == null)

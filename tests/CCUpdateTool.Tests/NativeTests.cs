@@ -13,8 +13,8 @@ public unsafe class NativeTests
     void* small = Module1.AllocateBytes(100UL), large = Module1.AllocateBytes(8192UL);
     Assert.True(small != null);
     Assert.Equal(0L, (long) large % 32L);
-    Module1.azw(small, 100UL);
-    Module1.azw(large, 8192UL);
+    Module1.DeallocateBytes(small, 100UL);
+    Module1.DeallocateBytes(large, 8192UL);
 
     long source = 0x1122334455667788L, destination = -1L;
     Assert.Equal(0, Module1.CopySafeMemory(&destination, 8UL, &source, 0UL));
@@ -31,9 +31,9 @@ public unsafe class NativeTests
     char* copy = stackalloc char[4];
     fixed (char* abc = "abc")
     {
-      Assert.True(Module1.ocscpy_s(copy, 4UL, abc));
+      Assert.True(Module1.wcscpy_s(copy, 4UL, abc));
       Assert.Equal("abc", new string(copy));
-      Assert.False(Module1.ocscpy_s(copy, 3UL, abc));
+      Assert.False(Module1.wcscpy_s(copy, 3UL, abc));
     }
     Assert.True(Module1.AllocTaskMemory(uint.MaxValue, 2U) == null);
     void* task = Module1.AllocTaskMemory(2U, 4U);
@@ -103,18 +103,18 @@ public unsafe class NativeTests
     Assert.Equal(0L, *(long*) &list + *((long*) &list + 1));
 
     std.NativeSlot002 tree;
-    Module1.InitHyStorage(&tree);
+    Module1.InitSetStorage(&tree);
     long root = *(long*) &tree;
     Assert.Equal(root, *(long*) (root + 8));
     Assert.Equal(1, *(byte*) (root + 25));
-    Module1.DestroyHyStorage(&tree);
+    Module1.DestroySetStorage(&tree);
     Assert.Equal(0L, *(long*) &tree);
 
     std.NativeSlot072 vector;
     long* fields = (long*) &vector;
     fields[0] = fields[1] = (long) Module1.AllocateBytes(8192UL);
     fields[2] = fields[0] + 8192L;
-    Module1.DestroyKlStorage(&vector);
+    Module1.DestroyVectorStorage(&vector);
     Assert.Equal(0L, fields[0] | fields[1] | fields[2]);
   }
 
