@@ -556,7 +556,7 @@ unsafe internal partial class Module1
 			XmlDocument doc = packet.Data.GetDataXML();
 			if (null == doc)
 				continue;
-			XmlElement stringsTableElem = (XmlElement)doc.DocumentElement;
+			XmlElement stringsTableElem = doc.DocumentElement;
 			if (null == stringsTableElem)
 				continue;
 			
@@ -822,17 +822,17 @@ unsafe internal partial class Module1
 
 	internal static unsafe void DeallocCTocCategoryBuffer(std.CTocCategoryAllocator* p, CTocCategory* _Ptr, ulong _Count)
 	{
-		DeallocateBytes((void*)_Ptr, _Count * 16uL);
+		DeallocateBytes(_Ptr, _Count * (ulong) sizeof(CTocCategory));
 	}
 
 	internal static unsafe void DeallocIntBuffer(std.IntAllocator* p, int* _Ptr, ulong _Count)
 	{
-		DeallocateBytes((void*)_Ptr, _Count * 4uL);
+		DeallocateBytes(_Ptr, _Count * sizeof(int));
 	}
 
 	internal static unsafe void DeallocFamilyPropertiesBuffer(std.FamilyPropertiesAllocator* p, CFamilyProperties** _Ptr, ulong _Count)
 	{
-		DeallocateBytes((void*)_Ptr, _Count * 8uL);
+		DeallocateBytes(_Ptr, _Count * (ulong) sizeof(CFamilyProperties*));
 	}
 
 	internal static unsafe void InitStringBufStorage(std.StringBufStorage* p)

@@ -88,10 +88,10 @@ internal partial class Module1
 
   internal static unsafe void* AllocateBytes(ulong _Bytes)
   {
-    return _Bytes >= 4096UL ? Module1.AllocateLargeBytes(_Bytes) : (_Bytes != 0UL ? (void*) c.@new(_Bytes) : (void*) null);
+    return _Bytes >= 4096UL ? Module1.AllocateLargeBytes(_Bytes) : (_Bytes != 0UL ? Module1.@new(_Bytes) : null);
   }
 
-  internal static unsafe void delete(void* A_0, void* A_1, c.__clr_placement_new_t A_2)
+  internal static unsafe void delete(void* A_0, void* A_1, __clr_placement_new_t A_2)
   {
   }
 
@@ -149,7 +149,7 @@ internal partial class Module1
   {
     ulong num = (ulong) nCount * (ulong) nSize;
     if (num > (ulong) uint.MaxValue)
-      return (void*) null;
+      return null;
     return CoTaskMemAlloc((uint) num);
   }
 
@@ -157,14 +157,14 @@ internal partial class Module1
   {
     ulong num = (ulong) nCount * (ulong) nSize;
     if (num > (ulong) uint.MaxValue)
-      return (void*) null;
+      return null;
     return CoTaskMemRealloc(pvMemory, (uint) num);
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
   internal static unsafe bool wcscpy_s(char* dest, ulong maxSize, char* src)
   {
-    return Module1.CopySafeMemory((void*) dest, maxSize * 2UL, (void*) src, (ulong) (((src == null ? 0 : (int) Module1.wcslen(src)) + 1) * 2)) == 0;
+    return Module1.CopySafeMemory(dest, maxSize * 2UL, src, (ulong) (((src == null ? 0 : (int) Module1.wcslen(src)) + 1) * 2)) == 0;
   }
 
   internal static int GetLastHResult()
@@ -240,7 +240,7 @@ internal partial class Module1
 
   internal static unsafe _bstr_t* InitBstrFromString(_bstr_t* p, char* s)
   {
-    _bstr_t.Data_t* data_t = (_bstr_t.Data_t*) c.@new(24UL);
+    _bstr_t.Data_t* data_t = (_bstr_t.Data_t*) Module1.@new((ulong) sizeof(_bstr_t.Data_t));
     bool flag = false;
     _bstr_t.Data_t* dataPtr;
     try
@@ -259,7 +259,7 @@ internal partial class Module1
     finally
     {
       if (!flag)
-        c.delete((void*) data_t);
+        Module1.delete(data_t);
     }
     *(long*) p = (long) dataPtr;
     if (dataPtr == null)
@@ -269,7 +269,7 @@ internal partial class Module1
 
   internal static unsafe _bstr_t* InitBstrFromStringCopy(_bstr_t* p, char* bstr, [MarshalAs(UnmanagedType.U1)] bool fCopy)
   {
-    _bstr_t.Data_t* data_t = (_bstr_t.Data_t*) c.@new(24UL);
+    _bstr_t.Data_t* data_t = (_bstr_t.Data_t*) Module1.@new((ulong) sizeof(_bstr_t.Data_t));
     bool flag = false;
     _bstr_t.Data_t* dataPtr;
     try
@@ -288,7 +288,7 @@ internal partial class Module1
     finally
     {
       if (!flag)
-        c.delete((void*) data_t);
+        Module1.delete(data_t);
     }
     *(long*) p = (long) dataPtr;
     if (dataPtr == null)
@@ -307,7 +307,7 @@ internal partial class Module1
 
   internal static unsafe _bstr_t* AssignBstr(_bstr_t* p, _bstr_t* s)
   {
-    _bstr_t.Data_t* data_t = (_bstr_t.Data_t*) c.@new(24UL);
+    _bstr_t.Data_t* data_t = (_bstr_t.Data_t*) Module1.@new((ulong) sizeof(_bstr_t.Data_t));
     bool flag = false;
     _bstr_t.Data_t* dataPtr;
     try
@@ -326,7 +326,7 @@ internal partial class Module1
     finally
     {
       if (!flag)
-        c.delete((void*) data_t);
+        Module1.delete(data_t);
     }
     if (dataPtr == null)
       Module1._com_issue_error(-2147024882);
@@ -348,7 +348,7 @@ internal partial class Module1
       Module1.ReleaseBstrData(num);
       *(long*) p = 0L;
     }
-    _bstr_t.Data_t* data_t = (_bstr_t.Data_t*) c.@new(24UL);
+    _bstr_t.Data_t* data_t = (_bstr_t.Data_t*) Module1.@new((ulong) sizeof(_bstr_t.Data_t));
     bool flag = false;
     _bstr_t.Data_t* dataPtr;
     try
@@ -367,7 +367,7 @@ internal partial class Module1
     finally
     {
       if (!flag)
-        c.delete((void*) data_t);
+        Module1.delete(data_t);
     }
     *(long*) p = (long) dataPtr;
     if (dataPtr == null)
@@ -385,15 +385,15 @@ internal partial class Module1
   internal static unsafe CategoryParameter FindCategoryParameter(C4NetCatWrapper* p, ValueType guid)
   {
     if (Module1.ReadCategoryHandle((NetCatState*) p) == null || Module1.GetCategoryFromHandle((NetCatState*) p).CategoryParameter == null)
-      return (CategoryParameter) null;
+      return null;
     CategoryParameter[] categoryParameters = Module1.GetCategoryFromHandle((NetCatState*) p).CategoryParameter;
     for (int index = 0; index < categoryParameters.Length; ++index)
     {
       CategoryParameter categoryParameter = categoryParameters[index];
-      if (categoryParameter.InternalName.Equals((object) guid))
+      if (categoryParameter.InternalName.Equals(guid))
         return categoryParameter;
     }
-    return (CategoryParameter) null;
+    return null;
   }
 
   internal static unsafe void ResetTreeContainer(std.NativeSlot114* p) => Module1.DestroyTreeContainer((std.NativeSlot087*) p, (std.NativeTreeBase*) p);
@@ -416,15 +416,15 @@ internal partial class Module1
     C4UpdateTool* p,
     Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.Package package)
   {
-    Hashtable packets = (Hashtable) null;
+    Hashtable packets = null;
     Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackageObjectType objectType = package.Objects[0].ObjectTypes[0];
     if (!objectType.GetPackets("FamilyParameters", "http://www.autodesk.com/msd/plm/schema/library", out packets))
       return;
-    Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket packagePacket = (Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket) packets[(object) string.Empty];
+    Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket packagePacket = (Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket) packets[string.Empty];
     if (packagePacket == null)
       return;
     string attribute = packagePacket.Data.GetDataXML().DocumentElement.GetAttribute("DomainName");
-    if (string.IsNullOrEmpty(attribute) || packets.ContainsKey((object) attribute))
+    if (string.IsNullOrEmpty(attribute) || packets.ContainsKey(attribute))
       return;
     packagePacket.PacketIndex = attribute;
   }
@@ -439,7 +439,7 @@ internal partial class Module1
     XmlDocument familyXml = Module1.GetFamilyXml(p, sourcePackage);
     if (familyXml == null)
       return;
-    XmlNodeList nodeList1 = ((XmlNode) familyXml).SelectNodes("Family/FamilyTable/Columns/Column[@Hidden = \"true\" and @Custom = \"false\"]");
+    XmlNodeList nodeList1 = familyXml.SelectNodes("Family/FamilyTable/Columns/Column[@Hidden = \"true\" and @Custom = \"false\"]");
     if (nodeList1 == null || nodeList1.Count == 0)
       return;
     List<string> stringList = new List<string>();
@@ -448,7 +448,7 @@ internal partial class Module1
     {
       while (enumerator.MoveNext())
       {
-        XmlElement current = (XmlElement) (XmlNode) enumerator.Current;
+        XmlElement current = (XmlElement) enumerator.Current;
         stringList.Add(current.GetAttribute("ColumnId"));
       }
     }
@@ -457,11 +457,11 @@ internal partial class Module1
       if (enumerator is IDisposable)
         (enumerator as IDisposable).Dispose();
     }
-    Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackageObjectType objectType = ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.Package) userPackage).Objects[0].ObjectTypes[0];
+    Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackageObjectType objectType = userPackage.Objects[0].ObjectTypes[0];
     if (objectType == null)
       return;
     ArrayList packets = new ArrayList();
-    if (!((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackageObjectType) objectType).GetPackets("NewFamilyTableDelta", "http://www.autodesk.com/msd/plm/schema/library", out packets) || packets == null || packets.Count <= 0)
+    if (!objectType.GetPackets("NewFamilyTableDelta", "http://www.autodesk.com/msd/plm/schema/library", out packets) || packets == null || packets.Count <= 0)
       return;
     IEnumerator enumerator1 = packets.GetEnumerator();
     try
@@ -472,7 +472,7 @@ internal partial class Module1
         if (current != null)
         {
           bool flag = false;
-          XmlDocument dataXml = ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket) current).Data.GetDataXML();
+          XmlDocument dataXml = current.Data.GetDataXML();
           XmlNodeList nodeList2 = dataXml.SelectNodes("NewFamilyTableDelta/CCDelta/Columns/Column[@CCDeltaStatus=10]");
           if (nodeList2 != null && nodeList2.Count > 0)
           {
@@ -481,11 +481,11 @@ internal partial class Module1
             {
               while (enumerator2.MoveNext())
               {
-                XmlElement xmlElement1 = (XmlElement) (XmlNode) enumerator2.Current;
+                XmlElement xmlElement1 = (XmlElement) enumerator2.Current;
                 string attribute1 = xmlElement1.GetAttribute("ColumnId");
                 if (stringList.Contains(attribute1))
                 {
-                  ((XmlElement) xmlElement1).SetAttribute("CCDeltaStatus", "0");
+                  xmlElement1.SetAttribute("CCDeltaStatus", "0");
                   flag = true;
                 }
               }
@@ -501,11 +501,11 @@ internal partial class Module1
           {
             while (enumerator3.MoveNext())
             {
-              XmlElement xmlElement2 = (XmlElement) (XmlNode) enumerator3.Current;
+              XmlElement xmlElement2 = (XmlElement) enumerator3.Current;
               string attribute2 = xmlElement2.GetAttribute("ColumnId");
               if (stringList.Contains(attribute2))
               {
-                ((XmlElement) xmlElement2).SetAttribute("CCDeltaStatus", "0");
+                xmlElement2.SetAttribute("CCDeltaStatus", "0");
                 flag = true;
               }
             }
@@ -517,7 +517,7 @@ internal partial class Module1
           }
           if (flag)
           {
-            string packetIndex = ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket) current).PacketIndex;
+            string packetIndex = current.PacketIndex;
             Connectivity.Library.Common.ContentCenter.Objects.DeltaPublisher.UpdatePacket(ref userPackage, "NewFamilyTableDelta", packetIndex, dataXml);
           }
         }
@@ -540,16 +540,16 @@ internal partial class Module1
     XmlDocument familyXml = Module1.GetFamilyXml(p, userPackage);
     if (familyXml == null || string.IsNullOrEmpty(revision))
       return false;
-    XmlElement selectSingleNode = (XmlElement) ((XmlNode) familyXml).SelectSingleNode("/Family/FamilyTable/Columns");
+    XmlElement selectSingleNode = (XmlElement) familyXml.SelectSingleNode("/Family/FamilyTable/Columns");
     if (selectSingleNode == null)
       return false;
     string columnId = new string(Module1.NameColumnId);
-    string str1 = string.Format("Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", (object) columnId);
-    XmlElement xmlElement1 = (XmlElement) ((XmlNode) selectSingleNode).SelectSingleNode(str1);
+    string str1 = string.Format("Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", columnId);
+    XmlElement xmlElement1 = (XmlElement) selectSingleNode.SelectSingleNode(str1);
     if (xmlElement1 == null)
       return !Module1.HasHiddenRevisionColumn(p, familyXml) && !Module1.AddRevisionColumn(p, familyXml, sourceMemberRevision) ? false : Module1.AddNameColumn(p, familyXml, revision);
     xmlElement1.SetAttribute("ColumnwideValue", revision);
-    string str2 = string.Format("/Family/FamilyTable/Rows/Row/Cell[@ColumnId=\"{0}\"]", (object) columnId);
+    string str2 = string.Format("/Family/FamilyTable/Rows/Row/Cell[@ColumnId=\"{0}\"]", columnId);
     IEnumerator enumerator = familyXml.SelectNodes(str2).GetEnumerator();
     try
     {
@@ -566,7 +566,7 @@ internal partial class Module1
     }
     if (!Module1.HasHiddenRevisionColumn(p, familyXml) && !Module1.AddRevisionColumn(p, familyXml, sourceMemberRevision))
       return false;
-    DeltaPublisher.UpdatePacket(ref userPackage, "NewFamilyXML", (string) null, familyXml);
+    DeltaPublisher.UpdatePacket(ref userPackage, "NewFamilyXML", null, familyXml);
     return true;
   }
 
@@ -574,7 +574,7 @@ internal partial class Module1
     C4UpdateTool* p,
     Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.Package userPackage)
   {
-    ArrayList packetsRef = ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.Package) userPackage).Objects[0].ObjectTypes[0].PacketsRef;
+    ArrayList packetsRef = userPackage.Objects[0].ObjectTypes[0].PacketsRef;
     int index = packetsRef.Count - 1;
     if (index < 0)
       return;
@@ -582,7 +582,7 @@ internal partial class Module1
     {
       string packetAspect = ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket) packetsRef[index]).PacketAspect;
       if (string.Compare(packetAspect, "NewFamilyXML") == 0 || string.Compare(packetAspect, "FamilyStrings") == 0)
-        DeltaUtils.ApplyDeltas((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.Package) userPackage, packetAspect);
+        DeltaUtils.ApplyDeltas(userPackage, packetAspect);
       --index;
     }
     while (index >= 0);
@@ -609,11 +609,11 @@ internal partial class Module1
     for (int index = packageObjectType.PacketsRef.Count - 1; index >= 0; index--)
     {
       Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket packagePacket = (Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket) packageObjectType.PacketsRef[index];
-      string packetAspect = ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket) packagePacket).PacketAspect;
+      string packetAspect = packagePacket.PacketAspect;
       if (string.Compare(packetAspect, "FamilyStrings", true) == 0)
       {
-        string packetNamespace = ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket) packagePacket).PacketNamespace;
-        if (string.Compare(packetNamespace, "http://www.autodesk.com/msd/plm/schema/library", true) == 0 && string.IsNullOrEmpty(((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket) packagePacket).PacketIndex))
+        string packetNamespace = packagePacket.PacketNamespace;
+        if (string.Compare(packetNamespace, "http://www.autodesk.com/msd/plm/schema/library", true) == 0 && string.IsNullOrEmpty(packagePacket.PacketIndex))
           packageObjectType.PacketsRef.RemoveAt(index);
       }
     }
@@ -625,7 +625,7 @@ internal partial class Module1
     if (userPackage == null)
       return false;
     Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackageObjectType objectType = userPackage.Objects[0].ObjectTypes[0];
-    ArrayList uris = (ArrayList) null;
+    ArrayList uris = null;
     objectType.GetObjectDataIndexes("FamilyParamDelta", "http://www.autodesk.com/msd/plm/schema/library", out uris);
     if (uris != null && uris.Count != 0)
       return true;
@@ -644,26 +644,26 @@ internal partial class Module1
     {
       if (package == null)
         return;
-      XmlDocument xmlDocument = (XmlDocument) null;
-      XmlElement xmlElement = (XmlElement) null;
-      Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket packet = ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.Package) package).Objects[0].ObjectTypes[0].GetPacket("HealthStatus", "http://www.autodesk.com/msd/plm/schema/library");
+      XmlDocument xmlDocument = null;
+      XmlElement xmlElement = null;
+      Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket packet = package.Objects[0].ObjectTypes[0].GetPacket("HealthStatus", "http://www.autodesk.com/msd/plm/schema/library");
       if (packet != null)
       {
-        xmlDocument = ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket) packet).Data.GetDataXML();
-        xmlElement = ((XmlDocument) xmlDocument).DocumentElement;
+        xmlDocument = packet.Data.GetDataXML();
+        xmlElement = xmlDocument.DocumentElement;
       }
       else
       {
         xmlDocument = new XmlDocument();
-        xmlDocument.AppendChild((XmlNode) ((XmlDocument) xmlDocument).CreateXmlDeclaration("1.0", "UTF8", (string) null));
-        xmlElement = ((XmlDocument) xmlDocument).CreateElement("HealthStatus");
-        ((XmlNode) xmlDocument).AppendChild((XmlNode) xmlElement);
+        xmlDocument.AppendChild(xmlDocument.CreateXmlDeclaration("1.0", "UTF8", null));
+        xmlElement = xmlDocument.CreateElement("HealthStatus");
+        xmlDocument.AppendChild(xmlElement);
       }
       if (xmlElement == null)
         return;
       string str = Convert.ToString(iHealthStatus, 16);
-      ((XmlElement) xmlElement).SetAttribute("Value", str);
-      DeltaPublisher.UpdatePacket(ref package, "HealthStatus", (string) null, xmlDocument);
+      xmlElement.SetAttribute("Value", str);
+      DeltaPublisher.UpdatePacket(ref package, "HealthStatus", null, xmlDocument);
       Module1.ReportStatus(p, 13048U, strFamilyName);
     }
     catch (Exception ex)
@@ -678,12 +678,12 @@ internal partial class Module1
     Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.Package package)
   {
     if (package == null)
-      return (XmlDocument) null;
-    Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackageObjectType objectType = ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.Package) package).Objects[0].ObjectTypes[0];
+      return null;
+    Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackageObjectType objectType = package.Objects[0].ObjectTypes[0];
     if (objectType == null)
-      return (XmlDocument) null;
-    Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket packet = ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackageObjectType) objectType).GetPacket("NewFamilyXML", "http://www.autodesk.com/msd/plm/schema/library");
-    return packet == null ? (XmlDocument) null : ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket) packet).Data.GetDataXML();
+      return null;
+    Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackagePacket packet = objectType.GetPacket("NewFamilyXML", "http://www.autodesk.com/msd/plm/schema/library");
+    return packet == null ? null : packet.Data.GetDataXML();
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -691,8 +691,8 @@ internal partial class Module1
   {
     if (familyXml == null)
       return false;
-    string familyXml1 = string.Format("Family/FamilyTable/Columns/Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", (object) new string(Module1.NameColumnId));
-    return ((XmlNode) familyXml).SelectSingleNode(familyXml1) != null;
+    string familyXml1 = string.Format("Family/FamilyTable/Columns/Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", new string(Module1.NameColumnId));
+    return familyXml.SelectSingleNode(familyXml1) != null;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -700,8 +700,8 @@ internal partial class Module1
   {
     if (familyXml == null)
       return false;
-    string familyXml1 = string.Format("Family/FamilyTable/Columns/Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", (object) new string(Module1.RevisionColumnId));
-    return ((XmlNode) familyXml).SelectSingleNode(familyXml1) != null;
+    string familyXml1 = string.Format("Family/FamilyTable/Columns/Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", new string(Module1.RevisionColumnId));
+    return familyXml.SelectSingleNode(familyXml1) != null;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -709,10 +709,10 @@ internal partial class Module1
   {
     if (familyXml == null || string.IsNullOrEmpty(revision))
       return false;
-    XmlElement xmlElement1 = (XmlElement) ((XmlNode) familyXml).SelectSingleNode("/Family/FamilyTable/Columns");
+    XmlElement xmlElement1 = (XmlElement) familyXml.SelectSingleNode("/Family/FamilyTable/Columns");
     if (xmlElement1 == null)
       return false;
-    XmlElement xmlElement2 = (XmlElement) ((XmlNode) familyXml).SelectSingleNode("/Family/ParameterMap/MemberParametersMap/ParamsToColumn");
+    XmlElement xmlElement2 = (XmlElement) familyXml.SelectSingleNode("/Family/ParameterMap/MemberParametersMap/ParamsToColumn");
     if (xmlElement2 == null)
       return false;
     XmlElement element1 = familyXml.CreateElement("Column");
@@ -725,7 +725,7 @@ internal partial class Module1
     element1.SetAttribute("KeyWeight", "0");
     element1.SetAttribute("UnitType", "");
     element1.SetAttribute("ValueType", "string");
-    if (((XmlNode) xmlElement1).AppendChild((XmlNode) element1) == null)
+    if (xmlElement1.AppendChild(element1) == null)
       return false;
     XmlElement paramToColumn = familyXml.CreateElement("ParamToColumn");
     XmlElement categoryParameterRef = familyXml.CreateElement("CategoryParameterRef");
@@ -734,8 +734,8 @@ internal partial class Module1
     paramToColumn.SetAttribute("TableColumn", new string(Module1.NameColumnId));
     categoryParameterRef.SetAttribute("Category", new string(Module1.NameCategoryId));
     categoryParameterRef.SetAttribute("CategoryParameter", new string(Module1.NameCategoryParameterId));
-    paramToColumn = (XmlElement) ((XmlNode) xmlElement2).AppendChild((XmlNode) paramToColumn);
-    return paramToColumn != null && ((XmlNode) paramToColumn).AppendChild((XmlNode) categoryParameterRef) != null;
+    paramToColumn = (XmlElement) xmlElement2.AppendChild(paramToColumn);
+    return paramToColumn != null && paramToColumn.AppendChild(categoryParameterRef) != null;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -743,7 +743,7 @@ internal partial class Module1
   {
     if (familyXml == null || string.IsNullOrEmpty(revision))
       return false;
-    XmlElement xmlElement1 = (XmlElement) ((XmlNode) familyXml).SelectSingleNode("/Family/FamilyTable/Columns");
+    XmlElement xmlElement1 = (XmlElement) familyXml.SelectSingleNode("/Family/FamilyTable/Columns");
     if (xmlElement1 == null)
       return false;
     XmlElement element = familyXml.CreateElement("Column");
@@ -756,7 +756,7 @@ internal partial class Module1
     element.SetAttribute("KeyWeight", "0");
     element.SetAttribute("UnitType", "");
     element.SetAttribute("ValueType", "string");
-    return ((XmlNode) xmlElement1).AppendChild((XmlNode) element) != null;
+    return xmlElement1.AppendChild(element) != null;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -764,6 +764,6 @@ internal partial class Module1
     C4UpdateTool* p,
     Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.Package package)
   {
-    return ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.Package) package).Objects[0].ObjectTypes[0] != null && ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.PackageObjectType) ((Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.Package) package).Objects[0].ObjectTypes[0]).GetPacket("ClientRevision", "http://www.autodesk.com/msd/plm/schema/library", (string) null) != null;
+    return package.Objects[0].ObjectTypes[0] != null && package.Objects[0].ObjectTypes[0].GetPacket("ClientRevision", "http://www.autodesk.com/msd/plm/schema/library", null) != null;
   }
 }

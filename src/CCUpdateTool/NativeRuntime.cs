@@ -6,7 +6,7 @@ internal partial class Module1
 {
   internal static unsafe std.ListNodeBase* AllocateListHead(std.ListNodeBase* list)
   {
-    long* head = (long*) c.@new(24UL);
+    long* head = (long*) Module1.@new(24UL);
     head[0] = (long) head;
     head[1] = (long) head;
     return (std.ListNodeBase*) head;
@@ -20,10 +20,10 @@ internal partial class Module1
       for (long node = *(long*) head; node != head;)
       {
         long next = *(long*) node;
-        c.delete((void*) node);
+        Module1.delete((void*) node);
         node = next;
       }
-      c.delete((void*) head);
+      Module1.delete((void*) head);
     }
     *(long*) list = 0L;
     *((long*) list + 1) = 0L;
@@ -31,7 +31,7 @@ internal partial class Module1
 
   internal static unsafe long AllocateTreeHead(std.InnerStorage* tree)
   {
-    byte* head = (byte*) c.@new(32UL);
+    byte* head = (byte*) Module1.@new(32UL);
     *(long*) head = *(long*) (head + 8) = *(long*) (head + 16) = (long) head;
     head[24] = 1;
     head[25] = 1;
@@ -52,9 +52,9 @@ internal partial class Module1
           continue;
         pending.Push(*(long*) node);
         pending.Push(*(long*) (node + 16));
-        c.delete((void*) node);
+        Module1.delete((void*) node);
       }
-      c.delete((void*) head);
+      Module1.delete((void*) head);
     }
     *(long*) tree = 0L;
     *((long*) tree + 1) = 0L;
@@ -68,7 +68,7 @@ internal partial class Module1
 
   internal static unsafe void DestroyMapNode(std.MapNode* p)
   {
-    c.delete((void*) *((long*) p + 1));
+    Module1.delete((void*) *((long*) p + 1));
     *((long*) p + 1) = 0L;
   }
 
@@ -86,7 +86,7 @@ internal partial class Module1
     long* fields = (long*) d;
     long* map = (long*) fields[1];
     for (long block = 0; map != null && block < fields[2]; ++block)
-      c.delete((void*) map[block]);
+      Module1.delete((void*) map[block]);
     Module1.DeallocateBytes(map, (ulong) fields[2] * 8UL);
     fields[1] = fields[2] = fields[3] = fields[4] = 0L;
   }
@@ -110,7 +110,7 @@ internal partial class Module1
     if (_Bytes >= 4096UL)
       NativeMemory.AlignedFree(p);
     else
-      c.delete(p);
+      Module1.delete(p);
   }
 
   internal static unsafe long ConstructException(std.ExceptionBase* p) => 0L;
@@ -150,8 +150,8 @@ internal partial class Module1
     if (--*count != 0U)
       return;
     Module1.SysFreeString(*(long*) data);
-    c.delete((void*) *(long*) (data + 8UL));
-    c.delete((void*) data);
+    Module1.delete((void*) *(long*) (data + 8UL));
+    Module1.delete((void*) data);
   }
 
   internal static void _com_issue_error(int hr) => Module1.AfxThrowOleException(hr);

@@ -4,20 +4,17 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
-internal static unsafe class c
+internal partial class Module1
 {
   internal struct __clr_placement_new_t { }
 
-  internal static void* @new(ulong size) => NativeMemory.Alloc((nuint) size);
-
-  internal static void delete(void* p) => NativeMemory.Free(p);
-}
-
-internal partial class Module1
-{
   private static readonly unsafe int* ErrnoValue = (int*) NativeMemory.AllocZeroed(4);
 
   internal static readonly Dictionary<string, string> Registry = new Dictionary<string, string>();
+
+  internal static unsafe void* @new(ulong size) => NativeMemory.Alloc((nuint) size);
+
+  internal static unsafe void delete(void* p) => NativeMemory.Free(p);
 
   internal static unsafe void* malloc(ulong size) => NativeMemory.Alloc((nuint) size);
 

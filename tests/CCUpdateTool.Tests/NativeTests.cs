@@ -95,7 +95,7 @@ public unsafe class NativeTests
     long head = *(long*) &list;
     Assert.Equal(head, *(long*) head);
     Assert.Equal(head, *(long*) (head + 8));
-    long* node = (long*) c.@new(24UL);
+    long* node = (long*) Module1.@new(24UL);
     node[0] = node[1] = head;
     *(long*) head = *(long*) (head + 8) = (long) node;
     *((long*) &list + 1) = 1L;
