@@ -540,17 +540,17 @@ internal partial class Module1
     XmlDocument familyXml = Module1.GetFamilyXml(p, userPackage);
     if (familyXml == null || string.IsNullOrEmpty(revision))
       return false;
-    XmlElement selectSingleNode = (XmlElement) familyXml.SelectSingleNode("/Family/FamilyTable/Columns");
-    if (selectSingleNode == null)
+    XmlElement columns = (XmlElement) familyXml.SelectSingleNode("/Family/FamilyTable/Columns");
+    if (columns == null)
       return false;
     string columnId = new string(Module1.NameColumnId);
-    string str1 = string.Format("Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", columnId);
-    XmlElement xmlElement1 = (XmlElement) selectSingleNode.SelectSingleNode(str1);
-    if (xmlElement1 == null)
+    string columnXPath = string.Format("Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", columnId);
+    XmlElement column = (XmlElement) columns.SelectSingleNode(columnXPath);
+    if (column == null)
       return !Module1.HasHiddenRevisionColumn(p, familyXml) && !Module1.AddRevisionColumn(p, familyXml, sourceMemberRevision) ? false : Module1.AddNameColumn(p, familyXml, revision);
-    xmlElement1.SetAttribute("ColumnwideValue", revision);
-    string str2 = string.Format("/Family/FamilyTable/Rows/Row/Cell[@ColumnId=\"{0}\"]", columnId);
-    IEnumerator enumerator = familyXml.SelectNodes(str2).GetEnumerator();
+    column.SetAttribute("ColumnwideValue", revision);
+    string cellXPath = string.Format("/Family/FamilyTable/Rows/Row/Cell[@ColumnId=\"{0}\"]", columnId);
+    IEnumerator enumerator = familyXml.SelectNodes(cellXPath).GetEnumerator();
     try
     {
       while (enumerator.MoveNext())
@@ -691,8 +691,8 @@ internal partial class Module1
   {
     if (familyXml == null)
       return false;
-    string familyXml1 = string.Format("Family/FamilyTable/Columns/Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", new string(Module1.NameColumnId));
-    return familyXml.SelectSingleNode(familyXml1) != null;
+    string xpath = string.Format("Family/FamilyTable/Columns/Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", new string(Module1.NameColumnId));
+    return familyXml.SelectSingleNode(xpath) != null;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -700,8 +700,8 @@ internal partial class Module1
   {
     if (familyXml == null)
       return false;
-    string familyXml1 = string.Format("Family/FamilyTable/Columns/Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", new string(Module1.RevisionColumnId));
-    return familyXml.SelectSingleNode(familyXml1) != null;
+    string xpath = string.Format("Family/FamilyTable/Columns/Column[@ColumnId=\"{0}\" and @ValueType=\"string\" and @Hidden=\"true\"]", new string(Module1.RevisionColumnId));
+    return familyXml.SelectSingleNode(xpath) != null;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
@@ -709,11 +709,11 @@ internal partial class Module1
   {
     if (familyXml == null || string.IsNullOrEmpty(revision))
       return false;
-    XmlElement xmlElement1 = (XmlElement) familyXml.SelectSingleNode("/Family/FamilyTable/Columns");
-    if (xmlElement1 == null)
+    XmlElement columns = (XmlElement) familyXml.SelectSingleNode("/Family/FamilyTable/Columns");
+    if (columns == null)
       return false;
-    XmlElement xmlElement2 = (XmlElement) familyXml.SelectSingleNode("/Family/ParameterMap/MemberParametersMap/ParamsToColumn");
-    if (xmlElement2 == null)
+    XmlElement paramsToColumn = (XmlElement) familyXml.SelectSingleNode("/Family/ParameterMap/MemberParametersMap/ParamsToColumn");
+    if (paramsToColumn == null)
       return false;
     XmlElement element1 = familyXml.CreateElement("Column");
     if (element1 == null)
@@ -725,7 +725,7 @@ internal partial class Module1
     element1.SetAttribute("KeyWeight", "0");
     element1.SetAttribute("UnitType", "");
     element1.SetAttribute("ValueType", "string");
-    if (xmlElement1.AppendChild(element1) == null)
+    if (columns.AppendChild(element1) == null)
       return false;
     XmlElement paramToColumn = familyXml.CreateElement("ParamToColumn");
     XmlElement categoryParameterRef = familyXml.CreateElement("CategoryParameterRef");
@@ -734,7 +734,7 @@ internal partial class Module1
     paramToColumn.SetAttribute("TableColumn", new string(Module1.NameColumnId));
     categoryParameterRef.SetAttribute("Category", new string(Module1.NameCategoryId));
     categoryParameterRef.SetAttribute("CategoryParameter", new string(Module1.NameCategoryParameterId));
-    paramToColumn = (XmlElement) xmlElement2.AppendChild(paramToColumn);
+    paramToColumn = (XmlElement) paramsToColumn.AppendChild(paramToColumn);
     return paramToColumn != null && paramToColumn.AppendChild(categoryParameterRef) != null;
   }
 
@@ -743,8 +743,8 @@ internal partial class Module1
   {
     if (familyXml == null || string.IsNullOrEmpty(revision))
       return false;
-    XmlElement xmlElement1 = (XmlElement) familyXml.SelectSingleNode("/Family/FamilyTable/Columns");
-    if (xmlElement1 == null)
+    XmlElement columns = (XmlElement) familyXml.SelectSingleNode("/Family/FamilyTable/Columns");
+    if (columns == null)
       return false;
     XmlElement element = familyXml.CreateElement("Column");
     if (element == null)
@@ -756,7 +756,7 @@ internal partial class Module1
     element.SetAttribute("KeyWeight", "0");
     element.SetAttribute("UnitType", "");
     element.SetAttribute("ValueType", "string");
-    return xmlElement1.AppendChild(element) != null;
+    return columns.AppendChild(element) != null;
   }
 
   [return: MarshalAs(UnmanagedType.U1)]
