@@ -21,7 +21,6 @@ namespace std
   [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct NativeSlot095 { }
   [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct NativeMapBase { }
   [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct ContainerMap { }
-  [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct ContainerMapList { }
   [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct InnerStorage { }
   [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct NativeSlot002 { }
   [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct NativeSlot068 { }
@@ -31,11 +30,6 @@ namespace std
   [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct NativeSlot120 { }
   [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct NativeSlot093 { }
   [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct NativeVectorBase { }
-  [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct VectorStorageA { }
-  [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct VectorStorageB { }
-  [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct VectorStorageC { }
-  [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct VectorStorageD { }
-  [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct VectorStorageE { }
   [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct NativeSlot071 { }
   [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct NativeSlot072 { }
   [StructLayout(LayoutKind.Sequential, Size = 24)] internal struct NativeSlot073 { }

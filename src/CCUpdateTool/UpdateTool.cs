@@ -12,7 +12,7 @@ internal partial class Module1
   internal static readonly char[] NameCategoryId = "91d0014f-fb34-49d6-b7a7-75ab2f32f578".ToCharArray();
   internal static readonly char[] NameCategoryParameterId = "1010f8fb-c206-4dc3-956e-862b13974aff".ToCharArray();
 
-  internal static readonly unsafe ATL.UpdateToolModule* AtlModule = (ATL.UpdateToolModule*) NativeMemory.AllocZeroed(16);
+  internal static readonly unsafe ATL.UpdateToolModule* AtlModule = (ATL.UpdateToolModule*) NativeMemory.AllocZeroed((nuint) sizeof(ATL.UpdateToolModule));
 
   private static readonly Dictionary<uint, string> StringTable = new Dictionary<uint, string>
   {

@@ -8,7 +8,7 @@ internal partial class Module1
 {
   internal struct __clr_placement_new_t { }
 
-  private static readonly unsafe int* ErrnoValue = (int*) NativeMemory.AllocZeroed(4);
+  private static readonly unsafe int* ErrnoValue = (int*) NativeMemory.AllocZeroed(sizeof(int));
 
   internal static readonly Dictionary<string, string> Registry = new Dictionary<string, string>();
 
@@ -53,7 +53,7 @@ internal partial class Module1
 
   internal static unsafe int InitializeCriticalSectionEx(_RTL_CRITICAL_SECTION* section, uint spinCount, uint flags)
   {
-    NativeMemory.Clear(section, 40);
+    NativeMemory.Clear(section, (nuint) sizeof(_RTL_CRITICAL_SECTION));
     *(int*) ((byte*) section + 8) = -1;
     *(ulong*) ((byte*) section + 32) = spinCount;
     return 1;
